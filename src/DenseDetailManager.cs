@@ -1001,7 +1001,7 @@ namespace ObraTor
                 Mafi.AngleSlim.FromDegrees(Mathf.RoundToInt(entry.RotationY)),
                 Mafi.AngleSlim.FromDegrees(Mathf.RoundToInt(entry.RotationX)),
                 Mafi.AngleSlim.FromDegrees(Mathf.RoundToInt(entry.RotationZ)),
-                ThicknessTilesF.Zero
+                new ThicknessTilesF(entry.PlacementHeightOffset.ToFix32())
             );
 
             return true;
