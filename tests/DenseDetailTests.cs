@@ -13,24 +13,10 @@ namespace ObraTor.Tests
             return lines.ToArray();
         }
 
-        private static string[] Lines(params object[] parts)
-        {
-            var lines = new System.Collections.Generic.List<string>();
-            foreach (object part in parts)
-            {
-                if (part is string line)
-                    lines.Add(line);
-                else
-                    lines.AddRange((string[])part);
-            }
-
-            return lines.ToArray();
-        }
-
         [Fact]
         public void FlowerPreviewFollowsTheCursorAndTheVariantAndAClickPlacesIt()
         {
-            string output = ExampleRun.Lines(Lines(
+            string output = ExampleRun.Lines(ExampleRun.Concat(
                 "prop_flowers", "cursor 40 40", "frame", "show", "cursor 41 40", "frame", ShiftScroll(4), "show",
                 "mouse 0 down", "frame", "mouse 0 up", "frame", "key LeftControl down", "scroll 1", "frame",
                 "key LeftControl up", "prop_off", "show", "obrator_dense_detail_count"));
@@ -49,7 +35,7 @@ namespace ObraTor.Tests
         [Fact]
         public void GrassAndDebrisVariantsUseTheirStableLayers()
         {
-            string output = ExampleRun.Lines(Lines(
+            string output = ExampleRun.Lines(ExampleRun.Concat(
                 "prop_grass", "cursor 50 50", "frame", ShiftScroll(4), "mouse 0 down", "frame", "mouse 0 up", "frame",
                 "prop_debris", "cursor 300 300", "frame", ShiftScroll(2), "mouse 0 down", "frame", "mouse 0 up", "frame",
                 "prop_details_grass_vanilla", "prop_off", "show"));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using ObraTor.Example;
 using Xunit;
@@ -19,6 +20,21 @@ namespace ObraTor.Tests
             }
 
             return output.ToString();
+        }
+
+        /// <summary>One list of lines from lines and arrays of lines.</summary>
+        public static string[] Concat(params object[] parts)
+        {
+            List<string> lines = new List<string>();
+            foreach (object part in parts)
+            {
+                if (part is string line)
+                    lines.Add(line);
+                else
+                    lines.AddRange((string[])part);
+            }
+
+            return lines.ToArray();
         }
 
         /// <summary>The output after the last "show" line.</summary>

@@ -14,12 +14,10 @@ namespace ObraTor.Tests
         private static string[] ClickAt(string x, string y) =>
             new[] { "cursor " + x + " " + y, "frame", "mouse 0 down", "frame", "mouse 0 up", "frame" };
 
-        private static string[] Join(params string[][] parts) => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(parts, p => p));
-
         [Fact]
         public void RockPreviewSnapsToQuarterTilesAndAClickPlacesIt()
         {
-            string output = ExampleRun.Lines(Join(
+            string output = ExampleRun.Lines(ExampleRun.Concat(
                 new[] { "prop_rocks", "cursor 20.3 30.1", "frame", "show" }, Click,
                 new[] { "show", "obrator_dense_detail_count" }));
 
@@ -36,7 +34,7 @@ namespace ObraTor.Tests
         [Fact]
         public void OverlapAndNearnessAreRefusedUnlessShiftIsHeld()
         {
-            string output = ExampleRun.Lines(Join(
+            string output = ExampleRun.Lines(ExampleRun.Concat(
                 new[] { "prop_rocks" }, ClickAt("20.25", "30"),
                 ClickAt("21", "30"), ClickAt("20.25", "31"),
                 new[] { "key LeftShift down" }, ClickAt("21", "30"), new[] { "key LeftShift up", "show" }));
@@ -75,7 +73,7 @@ namespace ObraTor.Tests
                 new[] { "tool remove-props" },
             })
             {
-                string output = ExampleRun.Lines(Join(new[] { "prop_bush", "cursor 20 20", "frame" }, stop, new[] { "frame", "show" }));
+                string output = ExampleRun.Lines(ExampleRun.Concat(new[] { "prop_bush", "cursor 20 20", "frame" }, stop, new[] { "frame", "show" }));
                 string shown = ExampleRun.LastShow(output);
                 Assert.Contains("grid: off", shown);
                 Assert.Contains("prop renderer instances: 0", shown);
@@ -86,7 +84,7 @@ namespace ObraTor.Tests
         [Fact]
         public void BushPlacesABushMedium()
         {
-            string output = ExampleRun.Lines(Join(new[] { "prop_bush" }, ClickAt("45", "41"), new[] { "prop_off", "show" }));
+            string output = ExampleRun.Lines(ExampleRun.Concat(new[] { "prop_bush" }, ClickAt("45", "41"), new[] { "prop_off", "show" }));
 
             Assert.Contains("success: Prop placement deactivated.", output);
             Assert.Contains("props: 1\n  TerrainProp_BushMedium at (45, 41)", ExampleRun.LastShow(output).Replace("\r", ""));
@@ -114,13 +112,13 @@ namespace ObraTor.Tests
         {
             string[] lines = { "cursor 20 20", "frame", "key LeftControl down", "scroll -1", "frame", "show" };
             for (int i = 0; i < 8; i++)
-                lines = Join(lines, new[] { "scroll -1", "frame" });
-            lines = Join(lines, new[] { "show" });
+                lines = ExampleRun.Concat(lines, new[] { "scroll -1", "frame" });
+            lines = ExampleRun.Concat(lines, new[] { "show" });
             for (int i = 0; i < 15; i++)
-                lines = Join(lines, new[] { "scroll 1", "frame" });
+                lines = ExampleRun.Concat(lines, new[] { "scroll 1", "frame" });
 
-            string rock = ExampleRun.Lines(Join(new[] { "prop_rocks" }, lines, new[] { "show" }));
-            string bush = ExampleRun.Lines(Join(new[] { "prop_bush" }, lines, new[] { "show" }));
+            string rock = ExampleRun.Lines(ExampleRun.Concat(new[] { "prop_rocks" }, lines, new[] { "show" }));
+            string bush = ExampleRun.Lines(ExampleRun.Concat(new[] { "prop_bush" }, lines, new[] { "show" }));
 
             string[] rockShows = rock.Split("grid: ");
             Assert.Contains("scale 90% yaw", rockShows[1]);

@@ -15,8 +15,8 @@ namespace ObraTor.Tests
             "tool remove-props",
         };
 
-        private static string Run(params string[] lines) =>
-            ExampleRun.Lines(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(Setup, lines)));
+        private static string Run(params object[] lines) =>
+            ExampleRun.Lines(ExampleRun.Concat(Setup, ExampleRun.Concat(lines)));
 
         [Fact]
         public void HoverHighlightsAFlowerAndAClickRemovesIt()
@@ -68,8 +68,7 @@ namespace ObraTor.Tests
                 new[] { "tool none" },
             })
             {
-                string output = Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(
-                    new[] { "cursor 40 40", "frame" }, System.Linq.Enumerable.Concat(cancel, new[] { "show" }))));
+                string output = Run("cursor 40 40", "frame", cancel, "show");
                 string shown = ExampleRun.LastShow(output).Replace("\r", "");
                 Assert.Contains("Variant_0 at (80, 20, 80) scale (1, 1, 1)", shown);
                 Assert.Contains("HighlightMarker at (80, 20.18, 80) scale (1, 1, 1) inactive", shown);
