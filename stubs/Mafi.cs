@@ -9,7 +9,7 @@ using System.Reflection;
 namespace Mafi
 {
     /// <summary>Fixed point number with 16 fractional bits.</summary>
-    public readonly struct Fix32 : IEquatable<Fix32>, IComparable<Fix32>
+    public readonly struct Fix32 : IEquatable<Fix32>
     {
         public const int FractionBits = 16;
         public readonly int RawValue;
@@ -18,23 +18,16 @@ namespace Mafi
 
         public static Fix32 FromFloat(float value) => new Fix32((int)Math.Round(value * (1 << FractionBits)));
         public static Fix32 FromInt(int value) => new Fix32(value << FractionBits);
-        public static readonly Fix32 Zero = default;
 
         public float ToFloat() => RawValue / (float)(1 << FractionBits);
+        public static Fix32 operator -(Fix32 a) => new Fix32(-a.RawValue);
         public int ToIntFloored() => RawValue >> FractionBits;
 
-        public static Fix32 operator +(Fix32 a, Fix32 b) => new Fix32(a.RawValue + b.RawValue);
-        public static Fix32 operator -(Fix32 a, Fix32 b) => new Fix32(a.RawValue - b.RawValue);
-        public static Fix32 operator -(Fix32 a) => new Fix32(-a.RawValue);
-        public static Fix32 operator *(Fix32 a, Fix32 b) => new Fix32((int)(((long)a.RawValue * b.RawValue) >> FractionBits));
         public static bool operator ==(Fix32 a, Fix32 b) => a.RawValue == b.RawValue;
         public static bool operator !=(Fix32 a, Fix32 b) => a.RawValue != b.RawValue;
-        public static bool operator <(Fix32 a, Fix32 b) => a.RawValue < b.RawValue;
-        public static bool operator >(Fix32 a, Fix32 b) => a.RawValue > b.RawValue;
         public bool Equals(Fix32 other) => RawValue == other.RawValue;
         public override bool Equals(object obj) => obj is Fix32 other && Equals(other);
         public override int GetHashCode() => RawValue;
-        public int CompareTo(Fix32 other) => RawValue.CompareTo(other.RawValue);
         public override string ToString() => ToFloat().ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -46,7 +39,6 @@ namespace Mafi
 
         private Percent(int rawValue) { RawValue = rawValue; }
 
-        public static readonly Percent Zero = default;
         public static readonly Percent Hundred = FromPercent(100f);
 
         public static Percent FromPercent(float percent) => new Percent((int)Math.Round(percent * RawPerPercent));
@@ -92,8 +84,6 @@ namespace Mafi
 
     public readonly struct VersionSlim
     {
-        public readonly int Major, Minor, Patch;
-        public VersionSlim(int major, int minor, int patch) { Major = major; Minor = minor; Patch = patch; }
     }
 
     public readonly struct Vector2i : IEquatable<Vector2i>
@@ -111,7 +101,6 @@ namespace Mafi
     {
         public readonly Fix32 X, Y, Z;
         public Vector3f(Fix32 x, Fix32 y, Fix32 z) { X = x; Y = y; Z = z; }
-        public override string ToString() => "(" + X + ", " + Y + ", " + Z + ")";
     }
 
     public readonly struct Aabb
@@ -188,7 +177,6 @@ namespace Mafi
         public readonly Fix32 Y;
         public readonly HeightTilesF Height;
         public Tile3f(Fix32 x, Fix32 y, HeightTilesF height) { X = x; Y = y; Height = height; }
-        public override string ToString() => "(" + X + ", " + Y + ", " + Height + ")";
     }
 
     /// <summary>An angle where a full turn is 65536.</summary>
