@@ -21,9 +21,14 @@ namespace ObraTor.Tests
         }
 
         [Fact]
-        public void UnknownConsoleCommandIsAnError()
+        public void TheStartRunsConsoleCommandsAndDisposesTheMod()
         {
-            Assert.Contains("error: Unknown command: no_such_command", ExampleRun.Lines("no_such_command"));
+            string output = ExampleRun.Lines("obrator_dense_detail_count", "prop_rocks", "frame", "prop_off", "no_such_command");
+
+            Assert.Contains("success: ObraTor dense detail count: 0", output);
+            Assert.Contains("success: Prop selected: Rocks.", output);
+            Assert.Contains("success: Prop placement deactivated.", output);
+            Assert.Contains("error: Unknown command: no_such_command", output);
         }
     }
 }
