@@ -21,7 +21,7 @@ namespace ObraTor.Tests
         }
 
         [Fact]
-        public void TheStartRunsConsoleCommandsAndDisposesTheMod()
+        public void TheStartRunsConsoleCommands()
         {
             string output = ExampleRun.Lines("obrator_dense_detail_count", "prop_rocks", "frame", "prop_off", "no_such_command");
 
