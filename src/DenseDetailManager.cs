@@ -1261,6 +1261,28 @@ namespace ObraTor
             return position.ExtendHeight(positionHeight).ToVector3();
         }
 
+        /// <summary>
+        /// Drops the saved bush or rock with this prop id. It is for a prop that a placement
+        /// replaced, so the terrain props manager and the renderer are left alone.
+        /// </summary>
+        public void RemoveSavedTerrainProp(TerrainPropId propId)
+        {
+            if (m_terrainPropEntries == null)
+            {
+                return;
+            }
+
+            for (int i = m_terrainPropEntries.Count - 1; i >= 0; i--)
+            {
+                TerrainPropData propData;
+
+                if (TryCreateTerrainPropData(m_terrainPropEntries[i], out propData) && propData.Id == propId)
+                {
+                    m_terrainPropEntries.RemoveAt(i);
+                }
+            }
+        }
+
         private void RemoveSavedTerrainPropAt(int index, TerrainPropData propData)
         {
             if (index < 0

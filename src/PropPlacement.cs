@@ -947,6 +947,7 @@ namespace ObraTor {
             this.m_terrainPropsManager.ForceAddProp(
                 propData,
                 Option<Lyst<TerrainPropId>>.Some(this.m_removedProps));
+            this.DropRemovedProps();
 
             // The placed prop is also passed to the renderer-only preview, and saved through the
             // dense detail manager when one exists.
@@ -983,6 +984,7 @@ namespace ObraTor {
             this.m_terrainPropsManager.ForceAddProp(
                 rockData,
                 Option<Lyst<TerrainPropId>>.Some(this.m_removedProps));
+            this.DropRemovedProps();
 
             this.m_rendererOnlyPreview.AddPlacedProp(rockData);
 
@@ -991,6 +993,20 @@ namespace ObraTor {
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Every prop that the last ForceAddProp listed as removed is also dropped from the
+        /// renderer-only placed props and from the dense detail manager's saved bushes and rocks.
+        /// </summary>
+        private void DropRemovedProps() {
+            foreach (TerrainPropId removedProp in this.m_removedProps) {
+                this.m_rendererOnlyPreview.RemovePlacedProp(removedProp);
+
+                if (this.m_denseDetailManager != null) {
+                    this.m_denseDetailManager.RemoveSavedTerrainProp(removedProp);
+                }
+            }
         }
 
         /// <summary>

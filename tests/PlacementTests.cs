@@ -37,12 +37,15 @@ namespace ObraTor.Tests
             string output = ExampleRun.Lines(ExampleRun.Concat(
                 new[] { "prop_rocks" }, ClickAt("20.25", "30"),
                 ClickAt("21", "30"), ClickAt("20.25", "31"),
-                new[] { "key LeftShift down" }, ClickAt("21", "30"), new[] { "key LeftShift up", "show" }));
+                new[] { "key LeftShift down" }, ClickAt("21", "30"),
+                new[] { "key LeftShift up", "prop_off", "show", "obrator_dense_detail_count" }));
 
             Assert.Contains("[warning] Cannot place rock. Hold Shift while clicking to replace the existing prop.", output);
             Assert.Contains("[warning] Cannot place rock. Another prop is too close.", output);
             string shown = ExampleRun.LastShow(output).Replace("\r", "");
             Assert.Contains("props: 1\n  TerrainProp_Stone01 at (21, 30)", shown);
+            Assert.Contains("prop renderer instances: 1\n  TerrainProp_Stone01 at (21, 30)", shown);
+            Assert.Contains("ObraTor dense detail count: 1", shown);
         }
 
         [Fact]
