@@ -833,7 +833,13 @@ namespace ObraTor
 
             for (int i = 0; i < m_entries.Count; i++)
             {
-                TrySpawnEntry(m_entries[i]);
+                // An entry that fails to spawn stays saved; empty slots keep the marker and vanilla
+                // lists index-aligned with it.
+                if (!TrySpawnEntry(m_entries[i]))
+                {
+                    m_spawnedDetails.Add(null);
+                    m_vanillaInstances.Add(default);
+                }
             }
 
             Log.Info(

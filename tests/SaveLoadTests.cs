@@ -87,6 +87,32 @@ namespace ObraTor.Tests
             Assert.Contains("ObraTor dense detail count: " + (version >= 3 ? 2 : 1), output);
         }
 
+        [Fact]
+        public void AClickAfterALoadRemovesTheClickedDetailWhenAnEarlierOneCouldNotBeRebuilt()
+        {
+            string save = SavePath("unplaced");
+            using (FileStream file = File.Create(save))
+            {
+                BlobWriter writer = new BlobWriter(file);
+                writer.WriteString(typeof(DenseDetailManager).FullName);
+                writer.WriteInt(1);
+                writer.WriteInt(3);
+                writer.WriteInt(2);
+                WriteMixedEntry(writer, 0, DecorIds.TerrainProps.Flowers.Value, 1200f, 1200f, 0, 600);
+                WriteMixedEntry(writer, 0, DecorIds.TerrainProps.Flowers.Value, 80f, 80f, 0, 40);
+                writer.WriteString("");
+                writer.FlushDelayed();
+            }
+
+            string output = ExampleRun.Lines("load " + save, "frame 3", "tool remove-props", "cursor 40 40", "frame",
+                "mouse 0 down", "frame", "mouse 0 up", "frame", "save " + save, "load " + save, "frame 3", "show",
+                "obrator_dense_detail_count");
+
+            Assert.Contains("ObraTor vanilla detail bridge failed", output);
+            Assert.Contains("dense details: 0", ExampleRun.LastShow(output));
+            Assert.Contains("ObraTor dense detail count: 1", ExampleRun.LastShow(output));
+        }
+
         /// <summary>Bushes and rocks are kept in tiles, dense details in world units.</summary>
         private static void WriteMixedEntry(BlobWriter writer, int type, string protoId, float x, float z, int variant, int tile)
         {
