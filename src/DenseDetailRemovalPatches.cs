@@ -47,7 +47,7 @@ public static class DenseDetailRemovalInputUpdatePatch
     /// These statics persist across frames and are shared by every controller instance; they track
     /// one drag at a time.
     /// </summary>
-    private static bool s_isDraggingArea;
+    internal static bool s_isDraggingArea;
     private static Vector3 s_areaStartWorld;
     /// <summary>
     /// Mouse edges are derived by comparing against this value, so every path that returns must
@@ -94,6 +94,12 @@ public static class DenseDetailRemovalInputUpdatePatch
         // and vanilla handles the frame.
         if (cursor == null || !cursor.HasValue)
         {
+            // The button state is stored here too, and a drag released off terrain ends, so the
+            // next frame on terrain sees no false release from the stale start.
+            s_leftMouseWasDown = UnityEngine.Input.GetMouseButton(0);
+            if (!s_leftMouseWasDown)
+                s_isDraggingArea = false;
+
             manager.ClearHoverHighlight();
             manager.ClearAreaHighlight();
             return true;
@@ -230,11 +236,13 @@ public static class DenseDetailRemovalDeactivatePatch
     }
 
     /// <summary>
-    /// Clears both highlight kinds whenever the tool deactivates, even if InputUpdate never saw a
-    /// cancel input.
+    /// Clears both highlight kinds and drops any tracked drag whenever the tool deactivates, even if
+    /// InputUpdate never saw a cancel input.
     /// </summary>
     private static void Postfix()
     {
+        DenseDetailRemovalInputUpdatePatch.s_isDraggingArea = false;
+
         var manager = DenseDetailManager.Active;
         if (manager != null)
         {

@@ -44,6 +44,19 @@ namespace ObraTor.Tests
             Assert.Contains("StableFlowers_0 at (40, 40)", shown);
             Assert.Contains("TerrainProp_BushMedium at (45, 41)", shown);
             Assert.Contains("ObraTor dense detail count: 3", output);
+
+            // A drag released off the terrain, or left when the tool closes, removes nothing later.
+            foreach (string[] interrupted in new[]
+            {
+                new[] { "cursor 600 600", "frame", "mouse 0 up", "frame", "cursor 47 43", "frame" },
+                new[] { "tool none", "mouse 0 up", "tool remove-props", "frame" },
+            })
+            {
+                output = Run("cursor 43 39", "frame", "mouse 0 down", "frame", "cursor 47 43", "frame", interrupted,
+                    "obrator_dense_detail_count");
+                Assert.DoesNotContain("tracked area", output);
+                Assert.Contains("ObraTor dense detail count: 5", output);
+            }
         }
 
         [Fact]
