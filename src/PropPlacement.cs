@@ -131,7 +131,8 @@ namespace ObraTor {
 
         /// <summary>
         /// Rocks keep one pose across frames instead of rerolling it every frame.
-        /// EnsureRockPreviewPose drops the pose only when the rock proto or the variant changes.
+        /// EnsureRockPreviewPose drops the pose only when the rock proto or the variant changes; a
+        /// scale change only makes the material variant again.
         /// </summary>
         private bool m_hasRockPreviewPose;
         private TerrainPropProto m_rockPreviewPoseProp;
@@ -1124,14 +1125,19 @@ namespace ObraTor {
                 return;
             }
 
-            // Scale is not part of this check, so changing the scale keeps the existing rock pose
-            // and its material randoms.
+            // Scale is not part of this check, so changing the scale keeps the existing rock pose;
+            // only the material variant, which carries the scale, is made again.
             bool canKeepExistingPose =
                 this.m_hasRockPreviewPose &&
                 this.m_rockPreviewPoseProp == prop &&
                 this.m_rockPreviewPoseVariantIndex == this.m_selectedVariantIndex;
 
             if (canKeepExistingPose) {
+                if (this.m_rockPreviewPoseScalePercent != this.m_scaleMultiplierPercent) {
+                    this.m_rockPreviewPoseScalePercent = this.m_scaleMultiplierPercent;
+                    this.m_rockPreviewVariant = this.CreateRockMaterialVariant(scale);
+                }
+
                 return;
             }
 
