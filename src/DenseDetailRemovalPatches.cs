@@ -12,7 +12,7 @@ namespace ObraTor;
 /// Patches the vanilla Remove-Props tool so regular clicking can also delete
 /// ObraTor terrain details.
 ///
-/// Final behavior:
+/// Behavior:
 /// - Regular click:
 ///     Windows → Remove Props → click a ObraTor terrain detail
 ///     → detail is removed.
@@ -112,7 +112,7 @@ public static class DenseDetailRemovalInputUpdatePatch
             .ToVector3();
 
         bool leftMouseDown = UnityEngine.Input.GetMouseButton(0);
-        bool leftMoseJustPressed = leftMouseDown && !s_leftMouseWasDown;
+        bool leftMouseJustPressed = leftMouseDown && !s_leftMouseWasDown;
         bool leftMouseJustReleased = !leftMouseDown && s_leftMouseWasDown;
 
         // Right click and Esc always leave the tracked rectangle-highlight mode.
@@ -174,7 +174,7 @@ public static class DenseDetailRemovalInputUpdatePatch
         }
 
         // Normal single-click behavior.
-        if (leftMoseJustPressed)
+        if (leftMouseJustPressed)
         {
             // A handled click consumes the press, so no rectangle is armed and vanilla does not
             // act on the same click.
