@@ -135,7 +135,7 @@ namespace ObraTor
         private int m_pendingLoadedTerrainPropDelayTicks;
         private TerrainPropsManager m_terrainPropsManager;
         private ProtosDb m_protosDb;
-        private RendererOnlyPropPreview m_propRendererBridge;
+        private RendererOnlyPropPreview m_rendererOnlyPreview;
         private Lyst<TerrainPropId> m_removedTerrainProps;
         private GameObject m_root;
         private bool m_updateRegistered;
@@ -251,11 +251,11 @@ namespace ObraTor
         internal void SetTerrainPropServices(
             TerrainPropsManager terrainPropsManager,
             ProtosDb protosDb,
-            RendererOnlyPropPreview propRendererBridge)
+            RendererOnlyPropPreview rendererOnlyPreview)
         {
             m_terrainPropsManager = terrainPropsManager;
             m_protosDb = protosDb;
-            m_propRendererBridge = propRendererBridge;
+            m_rendererOnlyPreview = rendererOnlyPreview;
 
             if (m_removedTerrainProps == null)
             {
@@ -586,9 +586,9 @@ namespace ObraTor
             m_hoverOriginalColors = null;
             m_hoverOriginalScale = Vector3.one;
 
-            if (m_propRendererBridge != null)
+            if (m_rendererOnlyPreview != null)
             {
-                m_propRendererBridge.ClearHoverHighlight();
+                m_rendererOnlyPreview.ClearHoverHighlight();
             }
 
             ClearHoverMarker();
@@ -765,7 +765,7 @@ namespace ObraTor
 
             // The flag stays set while services are missing, so the rebuild retries each tick
             // until SetTerrainPropServices supplies them.
-            if (m_terrainPropsManager == null || m_protosDb == null || m_propRendererBridge == null)
+            if (m_terrainPropsManager == null || m_protosDb == null || m_rendererOnlyPreview == null)
             {
                 return;
             }
@@ -919,7 +919,7 @@ namespace ObraTor
                 return;
             }
 
-            if (m_terrainPropsManager == null || m_protosDb == null || m_propRendererBridge == null)
+            if (m_terrainPropsManager == null || m_protosDb == null || m_rendererOnlyPreview == null)
             {
                 return;
             }
@@ -945,12 +945,11 @@ namespace ObraTor
 
                 // The renderer entry is added only when ForceAddProp did not throw. A prop that
                 // failed to add to the manager gets no renderer entry.
-                bool tileManagerOnly = TrySpawnTerrainPropData(propData);
-                bool rendererAdded = false;
+                bool addedToManager = TrySpawnTerrainPropData(propData);
 
-                if (tileManagerOnly && m_propRendererBridge != null)
+                if (addedToManager && m_rendererOnlyPreview != null)
                 {
-                    rendererAdded = m_propRendererBridge.AddPlacedProp(propData);
+                    m_rendererOnlyPreview.AddPlacedProp(propData);
                 }
             }
 
@@ -1320,9 +1319,9 @@ namespace ObraTor
                 }
             }
 
-            if (m_propRendererBridge != null)
+            if (m_rendererOnlyPreview != null)
             {
-                m_propRendererBridge.RemovePlacedProp(propData);
+                m_rendererOnlyPreview.RemovePlacedProp(propData);
             }
 
             m_terrainPropEntries.RemoveAt(index);
@@ -1344,9 +1343,9 @@ namespace ObraTor
             ClearHoverHighlight();
             m_hoveredTerrainPropIndex = index;
 
-            if (m_propRendererBridge != null)
+            if (m_rendererOnlyPreview != null)
             {
-                m_propRendererBridge.ShowHoverHighlight(propData, RemoveHoverColor);
+                m_rendererOnlyPreview.ShowHoverHighlight(propData, RemoveHoverColor);
             }
 
             Vector3 markerPosition = propData.Position.ExtendHeight(propData.PlacedAtHeight).ToVector3();
@@ -1377,7 +1376,7 @@ namespace ObraTor
                 MethodInfo isPointerOverGameObjectMethod = eventSystemType.GetMethod("IsPointerOverGameObject", Type.EmptyTypes);
                 object result = isPointerOverGameObjectMethod.Invoke(currentEventSystem, null);
 
-                return result is bool && (bool)result;
+                return result is true;
             }
             catch
             {
@@ -1539,8 +1538,7 @@ namespace ObraTor
 
             if (renderer != null)
             {
-                Material material = GetHighlightMarkerMaterial(color);
-                renderer.sharedMaterial = material;
+                renderer.sharedMaterial = GetHighlightMarkerMaterial(color);
             }
         }
 
@@ -1610,7 +1608,7 @@ namespace ObraTor
             if (protoId == DecorIds.TerrainProps.Grass.Value)
             {
                 // Grass variant indices are grouped in threes, so indices 0–2 share one layer and
-                // 3–5 share the next. With 4 grass layers, index 7 gives 7 / 3 = 2, which maps to
+                // 3–5 share the next. With 3 grass layers, index 7 gives 7 / 3 = 2, which maps to
                 // layer 2.
                 int index = PositiveModulo(variantIndex / 3, DecorIds.DetailLayers.StableGrass.Length);
                 return DecorIds.DetailLayers.StableGrass[index];
