@@ -46,7 +46,7 @@ namespace ObraTor {
         /// GetSoftCollisionRadius for a worked example.
         /// </summary>
         private const float PlacementCollisionRadiusMultiplier = 0.45f;
-        private static readonly ColorRgba PreviewOutlineColor = new ColorRgba(65280, 255);
+        private static readonly ColorRgba PreviewOutlineColor = new ColorRgba(0x00FF00, 255);
         private const int PreviewOutlineScaleBonusPercent = 0;
 
 
@@ -248,7 +248,7 @@ namespace ObraTor {
                 }
 
                 object result = method.Invoke(currentEventSystem, null);
-                return result is bool && (bool)result;
+                return result is true;
             } catch {
                 return false;
             }
@@ -487,7 +487,7 @@ namespace ObraTor {
 
             // Positions are compared after quarter-tile snapping. Small cursor moves inside one
             // snap cell do not rebuild the preview.
-            bool positionChanged = !this.m_hasPreview ||
+            bool previewChanged = !this.m_hasPreview ||
                                    this.m_previewPropProto != prop ||
                                    this.m_previewVariantIndex != this.m_selectedVariantIndex ||
                                    this.m_previewScalePercent != this.m_scaleMultiplierPercent ||
@@ -495,7 +495,7 @@ namespace ObraTor {
                                    this.m_previewPosY != posY ||
                                    this.m_previewHeightOffset != heightOffset;
 
-            if (!positionChanged) {
+            if (!previewChanged) {
                 return;
             }
 
@@ -615,13 +615,13 @@ namespace ObraTor {
         /// </summary>
         private void ChangeScale(int deltaPercent) {
             bool wasRock = IsRockProp(this.m_selectedProp);
-            bool oldScaleWasAtRockMinimum = false;
+            bool wasAtMaxHeightStep = false;
 
             if (wasRock) {
                 int oldMaxHeightStep = this.GetMaxRockHeightStep();
                 // Records whether the rock sat at the top height step before the change. If it
                 // did, it stays at the top step of the new scale instead of being pulled off it.
-                oldScaleWasAtRockMinimum = this.m_rockHeightStepIndex >= oldMaxHeightStep;
+                wasAtMaxHeightStep = this.m_rockHeightStepIndex >= oldMaxHeightStep;
             }
 
             int minScalePercent = this.GetCurrentMinScalePercent();
@@ -641,7 +641,7 @@ namespace ObraTor {
                 int minHeightStep = this.GetMinRockHeightStep();
                 int maxHeightStep = this.GetMaxRockHeightStep();
 
-                if (oldScaleWasAtRockMinimum) {
+                if (wasAtMaxHeightStep) {
                     this.m_rockHeightStepIndex = maxHeightStep;
                 }
 
@@ -773,10 +773,9 @@ namespace ObraTor {
         /// ceil(-1.0*4) = -4, at 40% ceil(-1.6) = -1, and at 160% ceil(-6.4) = -6.
         /// </summary>
         private int GetMinRockHeightStep() {
-            float scaleFactor = (float)this.m_scaleMultiplierPercent / 100.0f;
+            float scaleFactor = this.m_scaleMultiplierPercent / 100.0f;
             float minHeight = -1.0f * scaleFactor;
-            int minStepIndex = UnityEngine.Mathf.CeilToInt(minHeight * (float)RockHeightStepDivisor);
-            return minStepIndex;
+            return UnityEngine.Mathf.CeilToInt(minHeight * RockHeightStepDivisor);
         }
 
         /// <summary>
@@ -785,7 +784,7 @@ namespace ObraTor {
         /// 1.21, floor(4.84)-1 = 3. The result is never below 0.
         /// </summary>
         private int GetMaxRockHeightStep() {
-            float scaleFactor = (float)this.m_scaleMultiplierPercent / 100.0f;
+            float scaleFactor = this.m_scaleMultiplierPercent / 100.0f;
 
             if (scaleFactor <= 0.0f) {
                 scaleFactor = 1.0f;
@@ -797,7 +796,7 @@ namespace ObraTor {
                 burialFactor = 0.35f;
             }
 
-            int maxStepIndex = UnityEngine.Mathf.FloorToInt(burialFactor * (float)RockHeightStepDivisor);
+            int maxStepIndex = UnityEngine.Mathf.FloorToInt(burialFactor * RockHeightStepDivisor);
             maxStepIndex -= 1;
 
             if (maxStepIndex < 0) {
@@ -812,10 +811,7 @@ namespace ObraTor {
         /// and step -4 gives -1 tile.
         /// </summary>
         private ThicknessTilesF GetRockHeightOffsetFromStep() {
-            long rawSixteenths = (long)this.m_rockHeightStepIndex;
-            long denominatorSixteenths = (long)RockHeightStepDivisor;
-
-            return ThicknessTilesF.FromFraction(rawSixteenths, denominatorSixteenths);
+            return ThicknessTilesF.FromFraction(this.m_rockHeightStepIndex, RockHeightStepDivisor);
         }
 
         private bool HandleRotationInput() {
