@@ -1755,7 +1755,7 @@ namespace ObraTor
             // 5, a separately counted terrain prop block.
             if (saveVersion == 3 || saveVersion == 4)
             {
-                ReadTemporaryMixedEntries(reader, denseDetailCount);
+                ReadMixedEntries(reader, denseDetailCount);
             }
             else
             {
@@ -1859,7 +1859,7 @@ namespace ObraTor
             }
         }
 
-        private void ReadTemporaryMixedEntries(BlobReader reader, int count)
+        private void ReadMixedEntries(BlobReader reader, int count)
         {
             for (int i = 0; i < count; i++)
             {
